@@ -43,19 +43,20 @@ namespace EESingleServerConversion.Tests
             return output.ToString();
         }
 
-        private static XmlNamespaceManager Namespaces(XmlDocument document)
+        private static XmlDocument Load(string file, out XmlNamespaceManager namespaces)
         {
-            XmlNamespaceManager namespaces = new XmlNamespaceManager(document.NameTable);
+            XmlDocument document = new XmlDocument();
+            document.Load(file);
+            namespaces = new XmlNamespaceManager(document.NameTable);
             namespaces.AddNamespace("fpc4", "http://schemas.microsoft.com/isa/config-4");
-            return namespaces;
+            return document;
         }
 
         // Sets the text of the node at path in the source copy, or, with no value, adds a second copy of it.
         private void ChangeSource(string path, string value)
         {
-            XmlDocument document = new XmlDocument();
-            document.Load(Source);
-            XmlNode node = document.SelectSingleNode(path, Namespaces(document));
+            XmlDocument document = Load(Source, out XmlNamespaceManager ns);
+            XmlNode node = document.SelectSingleNode(path, ns);
             if (value == null)
             {
                 node.ParentNode.AppendChild(node.Clone());
@@ -74,9 +75,7 @@ namespace EESingleServerConversion.Tests
 
             Assert.Contains("The operation completed successfully.", output);
             Assert.Equal(17, output.Split('\n').Count(l => l.StartsWith("Completed transformation:")));
-            XmlDocument target = new XmlDocument();
-            target.Load(Target);
-            XmlNamespaceManager ns = Namespaces(target);
+            XmlDocument target = Load(Target, out XmlNamespaceManager ns);
             Assert.Equal("16", target.SelectSingleNode("/fpc4:Root/fpc4:Edition", ns).InnerText);
             Assert.Equal("{3C1D2E4F-5A6B-4C7D-8E9F-0A1B2C3D4E5F}", target.SelectSingleNode("/fpc4:Root/fpc4:ExportItemStorageName", ns).InnerText);
             Assert.Equal("0", target.SelectSingleNode("/fpc4:Root/fpc4:ExportItemScope", ns).InnerText);
@@ -96,9 +95,7 @@ namespace EESingleServerConversion.Tests
             ChangeSource("/fpc4:Root/fpc4:Edition", "81");
 
             Assert.Contains("The operation completed successfully.", Run("/s", "SRC", "/t", "TGT"));
-            XmlDocument target = new XmlDocument();
-            target.Load(Target);
-            XmlNamespaceManager ns = Namespaces(target);
+            XmlDocument target = Load(Target, out XmlNamespaceManager ns);
             Assert.Equal("80", target.SelectSingleNode("/fpc4:Root/fpc4:Edition", ns).InnerText);
             Assert.Equal("1.10", target.SelectSingleNode("/fpc4:Root/fpc4:IsaXmlVersion", ns).InnerText);
             Assert.Null(target.SelectSingleNode("/fpc4:Root/fpc4:ExportItemScope", ns));
