@@ -83,7 +83,7 @@ namespace EESingleServerConversion.Tests
                 .OrderBy(r => r["fpc4:Order"].InnerText, StringComparer.Ordinal).Select(r => r["fpc4:Order"].InnerText.Substring(0, 8) + " " + r["fpc4:Name"].InnerText).ToArray();
             Assert.Equal(new[] { "FFFFFFFA Allow DNS from ISA Server", "FFFFFFFB Contoso Block Sites", "FFFFFFFC Array Web Access",
                 "FFFFFFFD Array Publishing", "FFFFFFFE Contoso Allow Partners", "FFFFFFFF Default rule" }, rules);
-            Assert.NotNull(target.SelectSingleNode("//fpc4:Array/fpc4:RuleElements/fpc4:ComputerSets/fpc4:ComputerSet[fpc4:Name='Contoso Web Servers']", ns));
+            Assert.NotNull(target.SelectSingleNode("//fpc4:Array/fpc4:RuleElements/fpc4:ComputerSets/fpc4:ComputerSet[fpc4:Name=\"Contoso Joe's Web Servers\"]", ns));
             Assert.Equal(2, target.SelectNodes("//fpc4:Refs[@StorageName='Networks']/fpc4:Ref[fpc4:Scope='0']", ns).Count);
             Assert.Empty(target.SelectNodes("//fpc4:Refs[@StorageName='EnterpriseNetworks'] | //fpc4:Enterprise | //fpc4:PolicyAssignment", ns));
         }

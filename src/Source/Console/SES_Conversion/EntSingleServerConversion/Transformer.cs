@@ -230,7 +230,7 @@ namespace EESingleServerConversion
 
                 if (enterpriseNameNav != null)
                 {
-                    XPathNavigator destNodeName = navDestParent.SelectSingleNode("./child::node()[fpc4:Name='" + enterpriseNameNav.Value + "']", m_NSManager);
+                    XPathNavigator destNodeName = navDestParent.SelectSingleNode("./child::node()[fpc4:Name=" + ToXPathLiteral(enterpriseNameNav.Value) + "]", m_NSManager);
                     if (destNodeName != null)
                     {
                         if (!srcStorageName.Equals(destNodeName.GetAttribute(Constants.STORAGE_NAME, "")))
@@ -272,6 +272,15 @@ namespace EESingleServerConversion
             {
                 n.SetValue(newVal.Trim());
             }
+        }
+
+        private static string ToXPathLiteral(string value)
+        {
+            if (!value.Contains("'"))
+            {
+                return "'" + value + "'";
+            }
+            return "concat('" + value.Replace("'", "', \"'\", '") + "')";
         }
 
         private string GetEnterprisePrefix()
