@@ -25,14 +25,14 @@ namespace EESingleServerConversion
             m_NSManager = new XmlNamespaceManager(this.m_SrcDocument.NameTable);
             m_NSManager.AddNamespace(Constants.NS_PREFIX, Constants.NS);
 
-            string[] versions = srcDocument.SelectSingleNode("/fpc4:Root/fpc4:IsaXmlVersion", m_NSManager).InnerText.Split(new char[] { '.' }, 2);
+            string[] versions = srcDocument.SelectSingleNode(Constants.ISA_XML_VERSION_XPATH, m_NSManager).InnerText.Split(new char[] { '.' }, 2);
             m_MajorVersion = Int32.Parse(versions[0]);
             m_MinorVersion = Int32.Parse(versions[1]);
         }
 
         public bool ValidateSourceXML()
         {
-            XmlNode n = m_SrcDocument.SelectSingleNode("/fpc4:Root/fpc4:Edition", m_NSManager);
+            XmlNode n = m_SrcDocument.SelectSingleNode(Constants.EDITION_XPATH, m_NSManager);
             string edition = n.InnerText;
 
             if ((m_MajorVersion.ToString().Equals(Constants.EE_2004_MAJOR_VERSION) && (!edition.Equals(Constants.fpc2004IsaEnterpriseEdition))) ||
