@@ -357,11 +357,9 @@ namespace EESingleServerConversion
                 string strTempValue;
 
                 XPathNavigator navArrayPolicyRule = navArrayPolicyRulesCollection.SelectSingleNode("fpc4:PolicyRule[@StorageName='" + strValue + "']", m_NSManager);
-                XPathNavigator navTempArrayPolicyRule;
                 try
                 {
-                    navTempArrayPolicyRule = navArrayPolicyRule.SelectSingleNode(Constants.SYSTEM, m_NSManager);
-                    strTempValue = navTempArrayPolicyRule.Value;
+                    strTempValue = navArrayPolicyRule.SelectSingleNode(Constants.SYSTEM, m_NSManager).Value;
                 }
                 catch (System.NullReferenceException)
                 {
