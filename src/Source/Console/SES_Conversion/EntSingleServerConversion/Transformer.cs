@@ -32,8 +32,7 @@ namespace EESingleServerConversion
 
         public bool ValidateSourceXML()
         {
-            XmlNode n = m_SrcDocument.SelectSingleNode(Constants.EDITION_XPATH, m_NSManager);
-            string edition = n.InnerText;
+            string edition = m_SrcDocument.SelectSingleNode(Constants.EDITION_XPATH, m_NSManager).InnerText;
 
             if ((m_MajorVersion.ToString().Equals(Constants.EE_2004_MAJOR_VERSION) && (!edition.Equals(Constants.fpc2004IsaEnterpriseEdition))) ||
                 (m_MajorVersion.ToString().Equals(Constants.EE_2006_MAJOR_VERSION) && (!edition.Equals(Constants.fpc2006IsaEnterpriseEdition))))
